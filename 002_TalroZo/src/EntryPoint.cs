@@ -71,6 +71,8 @@ namespace TalroZo
             Logger.LogInfo("TalroZoObject v" + Assembly.GetExecutingAssembly().GetName().Version);
 
             CultureHelper.SetInvariantDefaultCulture();
+
+            new ImageRecognizer().Initialize();
         }
 
         public void OnSettingsError(string errorMessage)

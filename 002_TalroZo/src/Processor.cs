@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using TalroZo.Steam.Api.Model;
 using TalroZo.Steam.Matches;
 using TalroZo.Util;
+using Match = TalroZo.Steam.Matches.Match;
 
 namespace TalroZo
 {
@@ -92,6 +93,7 @@ namespace TalroZo
             // so a later login is still picked up.
             m_SteamId = GetSteamIdFromRegistry();
 
+            m_LastMatchesFound = null;
             m_Server = new ServerLogMatchProvider(m_ServerLogPath);
             m_Server.MatchesFound += OnMatchesFound;
         }

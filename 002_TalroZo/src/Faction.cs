@@ -1,0 +1,8 @@
+namespace TalroZo
+{
+    public enum Faction
+    {
+        Radiant,
+        Dire
+    }
+}
