@@ -1,5 +1,6 @@
 using System.IO;
 using Microsoft.Win32;
+using TalroZo;
 using Xunit;
 
 namespace Plugins.Tests
@@ -7,7 +8,7 @@ namespace Plugins.Tests
     public class MatchDetectionTests
     {
         [Fact]
-        public void LobbyAppendedAfterInit_RaisesMatchDetectedWithItsPlayers()
+        public void LobbyAppendedAfterRepeatedInit_RaisesMatchDetectedOnceWithItsPlayers()
         {
             using (var steam = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Valve\Steam\ActiveProcess"))
             using (var install = new GameInstall())
@@ -15,12 +16,14 @@ namespace Plugins.Tests
                 steam.SetValue("ActiveUser", 200);
                 try
                 {
+                    install.Plugin.Init(install.Executable);
                     var match = install.StartMatch(101, 2, 3, 4, 5, 200);
 
                     Assert.Contains("\"gameMode\":\"DOTA_GAMEMODE_AP\"", match);
                     Assert.Contains("{\"faction\":\"Radiant\",\"isLocalPlayer\":false,\"playerIndex\":0,\"steamId\":\"STEAM_0:1:50\"}", match);
                     Assert.Contains("{\"faction\":\"Radiant\",\"isLocalPlayer\":false,\"playerIndex\":4,\"steamId\":\"STEAM_0:1:2\"}", match);
                     Assert.Contains("{\"faction\":\"Dire\",\"isLocalPlayer\":true,\"playerIndex\":5,\"steamId\":\"STEAM_0:0:100\"}", match);
+                    Assert.Null(GameInstall.Next(install.MatchDetected, 3));
                 }
                 finally
                 {
@@ -53,6 +56,11 @@ namespace Plugins.Tests
                 install.Plugin.Init(install.Executable + ".missing");
 
                 Assert.Equal("Couldn't find game file: " + install.Executable + ".missing", GameInstall.Next(install.SettingsError));
+
+                var processor = new Processor();
+                string error;
+                processor.Init(install.Executable + ".missing", out error);
+                processor.Dispose();
             }
         }
 

@@ -162,12 +162,11 @@ namespace TalroZo
             }
             
             // Remove-then-add keeps a handler from being attached twice when Init is called again.
-            // UsingCustomServerLog has no remove step, so each repeat Init adds another handler
-            // for it.
             s_DataProcessor.MatchReady -= OnMatchDetected;
             s_DataProcessor.MatchReady += OnMatchDetected;
             s_DataProcessor.MatchStatsError -= OnMatchStatsError;
             s_DataProcessor.MatchStatsError += OnMatchStatsError;
+            s_DataProcessor.UsingCustomServerLog -= OnUsingCustomServerLog;
             s_DataProcessor.UsingCustomServerLog += OnUsingCustomServerLog;
 
             string error;
@@ -217,7 +216,7 @@ namespace TalroZo
         {
             ThreadPool.QueueUserWorkItem(state =>
             {
-                s_DataProcessor.RetryLastMatch();
+                s_DataProcessor?.RetryLastMatch();
             });
         }
 

@@ -72,7 +72,7 @@ namespace TalroZo
         private ServerLogMatchProvider m_Server;
         private string m_SteamId;
 
-        private readonly DateTime m_LastTimeRetried = DateTime.Now.AddMinutes(-1);
+        private DateTime m_LastTimeRetried = DateTime.Now.AddMinutes(-1);
 
         /// <summary>
         /// Initializes the data processor. Needed to use it. (Won't wait for further data for matches that were played before initialization)
@@ -81,8 +81,8 @@ namespace TalroZo
         /// <param name="error">did it fail?</param>
         public void Init(string path, out string error)
         {
-            // On failure m_Server stays null, so Dispose would throw and RetryLastMatch returns
-            // early without doing anything.
+            // On failure m_Server is left as it was, so with no earlier Init, Dispose and
+            // RetryLastMatch return early without doing anything.
             if (!ValidateSettings(path, out m_ServerLogPath, out error))
             {
                 Logger.LogCritical("Failed to validate settings.");
@@ -94,14 +94,21 @@ namespace TalroZo
             m_SteamId = GetSteamIdFromRegistry();
 
             m_LastMatchesFound = null;
+            // Unhooks the log watcher of an earlier Init, so a repeat Init does not report each
+            // match twice.
+            Dispose();
             m_Server = new ServerLogMatchProvider(m_ServerLogPath);
             m_Server.MatchesFound += OnMatchesFound;
         }
 
         public void Dispose()
         {
-            // Throws if Init never got past validation, because m_Server is only assigned on
-            // success.
+            // m_Server is only assigned once Init gets past validation.
+            if (m_Server == null)
+            {
+                return;
+            }
+
             m_Server.MatchesFound -= OnMatchesFound;
         }
 
@@ -138,12 +145,13 @@ namespace TalroZo
                 return;
             }
 
-            // m_LastTimeRetried is readonly and set one minute back at construction, so this
-            // three-second gate never blocks a retry.
+            // A retry within three seconds of the last one is ignored.
             if (!((DateTime.Now - m_LastTimeRetried).TotalSeconds > 3))
             {
                 return;
             }
+
+            m_LastTimeRetried = DateTime.Now;
 
             // With no match seen yet, rereads the log so a match that started before Init can
             // still be found.
