@@ -79,9 +79,8 @@ namespace TalroZo
         {
             Logger.LogCritical("Settings error: " + errorMessage);
 
-            ThreadPool.QueueUserWorkItem(param0 =>
+            ThreadPool.QueueUserWorkItem(state =>
             {
-                // Delay before raising the error, per the existing comment below.
                 Thread.Sleep(500);
                 if (SettingsError != null)
                 {
@@ -130,8 +129,7 @@ namespace TalroZo
             {
                 return;
             }
-            // Unreachable in effect: it only runs when the flag is already false, and it sets it
-            // back to true.
+            // A pick phase after a battle phase turns the time filter on hero detections off again.
             BeforeFirstTimeIngame = true;
         }
 
@@ -205,7 +203,7 @@ namespace TalroZo
                 return;
             }
             
-            ThreadPool.QueueUserWorkItem(param0 =>
+            ThreadPool.QueueUserWorkItem(state =>
             {
                 var heroName = message.Substring(k_MessagePrefixLength);
                 InternalStuff.DetectPlayerHeroImpl(this, playerId, heroName);
