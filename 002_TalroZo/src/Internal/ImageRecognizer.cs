@@ -230,9 +230,9 @@ namespace TalroZo.Internal
 
             // The threshold depends on which key won. For example, "puck" at 85 is rejected, while
             // any other key at 85 is accepted.
-            double kMinSimilarityAllowed = bestMatch == "puck" ? k_MinimumSimilarityAllowedForPuck : k_MinimumSimilarityAllowedForHeroes;
+            double minimumSimilarityAllowed = bestMatch == "puck" ? k_MinimumSimilarityAllowedForPuck : k_MinimumSimilarityAllowedForHeroes;
 
-            if (biggestSimilarity < kMinSimilarityAllowed)
+            if (biggestSimilarity < minimumSimilarityAllowed)
             {
                 return null;
             }
@@ -279,11 +279,11 @@ namespace TalroZo.Internal
                 for (int x = 0; x < 80; x++)
                 {
                     Color clr = bmpTest.GetPixel(rnd.Next(5, i_Image.Width - 5), rnd.Next(5, i_Image.Height - 5));
-                    double jedna = clr.R, dva = clr.G, tri = clr.B;
-                    double prosj = (jedna + dva + tri) / 3;
-                    averaged += Math.Abs(prosj - jedna);
-                    averaged += Math.Abs(prosj - dva);
-                    averaged += Math.Abs(prosj - tri);
+                    double red = clr.R, green = clr.G, blue = clr.B;
+                    double mean = (red + green + blue) / 3;
+                    averaged += Math.Abs(mean - red);
+                    averaged += Math.Abs(mean - green);
+                    averaged += Math.Abs(mean - blue);
                 }
                 // The sum holds three deviations per pixel, so dividing by 80 gives a per-pixel
                 // total, not a per-channel average.
