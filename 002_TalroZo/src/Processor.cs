@@ -319,8 +319,8 @@ namespace TalroZo
                     }
                     else
                     {
-                        var regexTest = Regex.Replace(line, @"\s+", "<SEP>");
-                        var results = regexTest.Split(new [] {"<SEP>"}, StringSplitOptions.RemoveEmptyEntries);
+                        var separatedLine = Regex.Replace(line, @"\s+", "<SEP>");
+                        var results = separatedLine.Split(new [] {"<SEP>"}, StringSplitOptions.RemoveEmptyEntries);
                         // The first "Game <folder>" entry wins. Lines with more than two tokens,
                         // such as quoted paths with spaces, are skipped.
                         if (results.Length == 2 && results[0] == "Game")
@@ -513,15 +513,15 @@ namespace TalroZo
             if (!Directory.Exists(dotaPath))
             {
                 dotaPath = "";
-                var keyValue2 = Path.Combine(keyValue, @"steamapps\libraryfolders.vdf");
+                var libraryInfoPath = Path.Combine(keyValue, @"steamapps\libraryfolders.vdf");
 
-                if (!File.Exists(keyValue2))
+                if (!File.Exists(libraryInfoPath))
                 {
                     Logger.LogError("Can't find Steam library info file.");
                     return;
                 }
 
-                var libraryInfo = File.ReadAllText(keyValue2);
+                var libraryInfo = File.ReadAllText(libraryInfoPath);
 
                 // Splitting the VDF on quotes gives both keys and values; only tokens that are
                 // existing directories are tried as library roots, in file order.
