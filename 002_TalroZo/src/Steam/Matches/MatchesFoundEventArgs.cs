@@ -12,7 +12,7 @@ namespace TalroZo.Steam.Matches
         /// <summary>
         /// Local time at construction, used for measuring delays from creation.
         /// </summary>
-        public DateTime TimeCreated;        // Performance logging use only!!
+        public DateTime TimeCreated;
 
         private readonly IList<Match> m_Matches;
 
